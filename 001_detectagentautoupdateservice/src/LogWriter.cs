@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.ServiceProcess;
 
 namespace detect_agent_auto_update_service
 {

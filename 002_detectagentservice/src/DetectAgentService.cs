@@ -36,7 +36,7 @@ namespace detect_agent_service
 
         protected override void OnStop()
         {
-            libs.log.WriteToFileLog("Service OnStart");
+            libs.log.WriteToFileLog("Service OnStop");
             // Null when the stop comes before the timer fired.
             if (library != null)
             {
