@@ -8,6 +8,7 @@ using detect_agent_service.libs;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -31,15 +32,25 @@ namespace detect_agent.Tests
             public void RunAfterUninstall() { OnAfterUninstall(new Hashtable()); }
         }
 
+        class AgentInstaller : detect_agent_service.ProjectInstaller
+        {
+            public void RunBeforeUninstall() { OnBeforeUninstall(new Hashtable()); }
+        }
+
         static string ServiceLog => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "ServiceLog_" + DateTime.Now.ToString("yyyy_MM_dd") + ".txt");
 
         static string ReadLog() => File.Exists(ServiceLog) ? File.ReadAllText(ServiceLog) : "";
 
-        /// <summary>udp_pipe blocks until a reply comes, so the test bounds the wait.</summary>
+        /// <summary>udp_pipe blocks until a reply comes, so the tests bound the wait.</summary>
+        static void WaitFor(Task task, string what)
+        {
+            Assert.True(task.Wait(10000), "no reply to " + what);
+        }
+
         static string Ask(string message)
         {
             Task<string> reply = Task.Run(() => new udp_pipe().sendToService(message));
-            Assert.True(reply.Wait(10000), "no reply to " + message);
+            WaitFor(reply, message);
             return reply.Result;
         }
 
@@ -65,17 +76,31 @@ namespace detect_agent.Tests
         [Fact]
         public void AutoUpdateUninstallNotifiesTheRunningAgent()
         {
+            File.Delete(ServiceLog);
             Library library = new Library();
             library.OnStart();
             try
             {
-                new AutoUpdateInstaller().RunAfterUninstall();
+                WaitFor(Task.Run(() => new AutoUpdateInstaller().RunAfterUninstall()), "the installer");
             }
             finally
             {
                 library.OnStop();
             }
             Assert.Contains("Received UNINSTALL_AUTO_UPDATE_SERVICE", ReadLog());
+        }
+
+        [Fact]
+        public void AgentUninstallEndsTheDesktopApp()
+        {
+            // Any program started under the desktop app's name stands for it.
+            string app = Path.Combine(Path.GetTempPath(), "detect_agent_interact_desktop");
+            File.Copy("/bin/sleep", app, true);
+            using (Process desktop = Process.Start(app, "60"))
+            {
+                new AgentInstaller().RunBeforeUninstall();
+                Assert.True(desktop.WaitForExit(10000));
+            }
         }
 
         [Fact]
