@@ -138,7 +138,7 @@ namespace detect_agent_auto_update_service
                 // start service
                 LogWriter.Instance.Info($"Wake-up service {Contains.DetectAgentServiceName}");
                 serviceCtrl.Start();
-                serviceCtrl.WaitForStatus(ServiceControllerStatus.Running);
+                serviceCtrl.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, MAX_LOG_DAY));
             }
             catch (Exception ex)
             {
@@ -286,7 +286,7 @@ namespace detect_agent_auto_update_service
 
                 LogWriter.Instance.Debug($"Start service after update new version");
                 serviceCtrl.Start();
-                serviceCtrl.WaitForStatus(ServiceControllerStatus.Running);
+                serviceCtrl.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, MAX_LOG_DAY));
                 return true;
             }
 
@@ -386,7 +386,7 @@ namespace detect_agent_auto_update_service
                     List<string> versionDir = new List<string>();
                     foreach (string dir in dirs)
                     {
-                        if (System.IO.Path.GetFileName(dir).StartsWith("version_"))
+                        if (System.IO.Path.GetFileName(dir).StartsWith("version_") || System.IO.Path.GetFileName(dir).Contains("_version_"))
                         {
                             versionDir.Add(dir);
                         }

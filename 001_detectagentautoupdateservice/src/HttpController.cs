@@ -112,7 +112,7 @@ namespace detect_agent_auto_update_service
                 }
 
                 result.Status = ex.Status;
-                result.Result = RESULT_ENUM.RS_EXCEPTION;
+                result.Result = ex.Status == WebExceptionStatus.Timeout ? RESULT_ENUM.RS_TIMEOUT : RESULT_ENUM.RS_EXCEPTION;
                 result.Data = $"{webResponse} {ex.Message}";
             }
             catch (TimeoutException ex)
@@ -144,7 +144,7 @@ namespace detect_agent_auto_update_service
 
                 bodyBuilder.Append(property.Name);
                 bodyBuilder.Append("=");
-                bodyBuilder.Append(property.GetValue(body).ToString());
+                bodyBuilder.Append(WebUtility.UrlEncode(property.GetValue(body)?.ToString()));
             }
 
             return bodyBuilder.ToString();
@@ -208,9 +208,9 @@ namespace detect_agent_auto_update_service
             foreach (var pair in queryStrings)
             {
                 strQust.Append((!referenceFromUrl && strQust.Length == 0) ? "?" : "&");
-                strQust.Append(pair.Key);
+                strQust.Append(WebUtility.UrlEncode(pair.Key));
                 strQust.Append("=");
-                strQust.Append(pair.Value);
+                strQust.Append(WebUtility.UrlEncode(pair.Value));
             }
 
             return strQust.ToString();

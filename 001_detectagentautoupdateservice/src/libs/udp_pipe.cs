@@ -16,24 +16,26 @@ namespace detect_agent_auto_update_service.libs
         public String sendToService(String ms)
         {
             // send trigger to the service process has agent
-            Socket sck = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            IPAddress serverAddr = IPAddress.Parse(ip);
-            byte[] sendbuf = Encoding.ASCII.GetBytes(ms);
-            IPEndPoint ep = new IPEndPoint(serverAddr, portService);
+            using (Socket sck = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                IPAddress serverAddr = IPAddress.Parse(ip);
+                byte[] sendbuf = Encoding.ASCII.GetBytes(ms);
+                IPEndPoint ep = new IPEndPoint(serverAddr, portService);
 
-            sck.SendTo(sendbuf, ep);
-            // A reply longer than 1024 bytes does not fit this buffer, and Receive throws a
-            // SocketException.
-            byte[] rcv_buf = new byte[1024];
-            int bytes_receive_from_service = sck.Receive(rcv_buf);
-            if (bytes_receive_from_service > 0)
-            {
-                return Encoding.ASCII.GetString(rcv_buf, 0, bytes_receive_from_service);
-            }
-            else
-            {
-                // Reached when the reply datagram is empty.
-                return null;
+                sck.SendTo(sendbuf, ep);
+                // A reply longer than 1024 bytes does not fit this buffer, and Receive throws a
+                // SocketException.
+                byte[] rcv_buf = new byte[1024];
+                int bytes_receive_from_service = sck.Receive(rcv_buf);
+                if (bytes_receive_from_service > 0)
+                {
+                    return Encoding.ASCII.GetString(rcv_buf, 0, bytes_receive_from_service);
+                }
+                else
+                {
+                    // Reached when the reply datagram is empty.
+                    return null;
+                }
             }
         }
     }
