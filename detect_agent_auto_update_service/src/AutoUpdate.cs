@@ -125,7 +125,7 @@ namespace detect_agent_auto_update_service
                 ServiceController serviceCtrl = FindService();
                 if (serviceCtrl == null)
                 {
-                    LogWriter.Instance.Error($"Service {Contains.DetectAgentServiceName} not installed yet");
+                    LogWriter.Instance.Error($"Service {Constants.DetectAgentServiceName} not installed yet");
                     return;
                 }
 
@@ -136,7 +136,7 @@ namespace detect_agent_auto_update_service
                 }
 
                 // start service
-                LogWriter.Instance.Info($"Wake-up service {Contains.DetectAgentServiceName}");
+                LogWriter.Instance.Info($"Wake-up service {Constants.DetectAgentServiceName}");
                 serviceCtrl.Start();
                 serviceCtrl.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, MAX_LOG_DAY));
             }
@@ -153,7 +153,7 @@ namespace detect_agent_auto_update_service
                 ServiceController[] services = ServiceController.GetServices();
                 foreach (ServiceController service in services)
                 {
-                    if (service.ServiceName == Contains.DetectAgentServiceName)
+                    if (service.ServiceName == Constants.DetectAgentServiceName)
                     {
                         return service;
                     }
@@ -257,7 +257,7 @@ namespace detect_agent_auto_update_service
                 ServiceController serviceCtrl = FindService();
                 if (serviceCtrl == null)
                 {
-                    throw new Exception($"Service {Contains.DetectAgentServiceName} not found");
+                    throw new Exception($"Service {Constants.DetectAgentServiceName} not found");
                 }
 
                 if (serviceCtrl.Status != ServiceControllerStatus.Running)
@@ -276,7 +276,7 @@ namespace detect_agent_auto_update_service
                 ServiceController serviceCtrl = FindService();
                 if (serviceCtrl == null)
                 {
-                    throw new Exception($"Service {Contains.DetectAgentServiceName} not found");
+                    throw new Exception($"Service {Constants.DetectAgentServiceName} not found");
                 }
 
                 if (serviceCtrl.Status == ServiceControllerStatus.Running)
@@ -294,7 +294,7 @@ namespace detect_agent_auto_update_service
             {
                 try
                 {
-                    Process[] processes = Process.GetProcessesByName(Contains.DetectAgentInteractDesktopAppName);
+                    Process[] processes = Process.GetProcessesByName(Constants.DetectAgentInteractDesktopAppName);
                     foreach (Process process in processes)
                     {
                         process.Kill();

@@ -1,6 +1,6 @@
 namespace detect_agent_auto_update_service
 {
-    public class Contains
+    public class Constants
     {
         public const string DetectAgentServiceName = "DetectAgentService";
         public const string DetectAgentServiceNamedPipeServerID = "detect_agent_named_pipe_lib";
