@@ -46,7 +46,7 @@ namespace detect_agent_auto_update_service
                     webRequest.Headers.Add("X-Authorization", "Bearer " + authHeader);
                     webRequest.Headers.Add("Authorization", "Bearer " + authHeader);
                 }
-                if (method == "POST")
+                if (method == HTTP_METHOD.POST)
                 {
                     if (body != null)
                     {

@@ -49,7 +49,7 @@ namespace detect_agent_auto_update_service
             // error.
             try
             {
-                AutoUpdate.UDPPipe.sendToService("UNINSTALL_AUTO_UPDATE_SERVICE");
+                AutoUpdate.UDPPipe.sendToService(NamedPipeMessageID.UNINSTALL_AUTO_UPDATE_SERVICE);
             }
             catch{}
         }
