@@ -18,6 +18,7 @@ namespace detect_agent_auto_update_service
         const int AUTO_UPDATE_TIME_MILISECONDS = 5 * 60 * 1000;
         const string CHECK_UPDATE_URL = "https://updates.agent-vendor.example:19178/api/app/check-update";
         const int MAX_LOG_DAY = 30;
+        const int SERVICE_STATUS_TIMEOUT_SECONDS = 30;
         static readonly libs.udp_pipe _UDPPipe = new libs.udp_pipe();
 
         public static libs.udp_pipe UDPPipe { get { return _UDPPipe; } }
@@ -138,7 +139,7 @@ namespace detect_agent_auto_update_service
                 // start service
                 LogWriter.Instance.Info($"Wake-up service {Constants.DetectAgentServiceName}");
                 serviceCtrl.Start();
-                serviceCtrl.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, MAX_LOG_DAY));
+                serviceCtrl.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, SERVICE_STATUS_TIMEOUT_SECONDS));
             }
             catch (Exception ex)
             {
@@ -267,7 +268,7 @@ namespace detect_agent_auto_update_service
 
                 LogWriter.Instance.Debug($"Stop service for update new version");
                 serviceCtrl.Stop();
-                serviceCtrl.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, MAX_LOG_DAY));
+                serviceCtrl.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 0, SERVICE_STATUS_TIMEOUT_SECONDS));
                 return true;
             }
 
@@ -286,7 +287,7 @@ namespace detect_agent_auto_update_service
 
                 LogWriter.Instance.Debug($"Start service after update new version");
                 serviceCtrl.Start();
-                serviceCtrl.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, MAX_LOG_DAY));
+                serviceCtrl.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, SERVICE_STATUS_TIMEOUT_SECONDS));
                 return true;
             }
 
