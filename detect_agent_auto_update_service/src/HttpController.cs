@@ -204,16 +204,16 @@ namespace detect_agent_auto_update_service
 
             bool referenceFromUrl = url.Contains("?");
 
-            StringBuilder strQust = new StringBuilder();
+            StringBuilder queryBuilder = new StringBuilder();
             foreach (var pair in queryStrings)
             {
-                strQust.Append((!referenceFromUrl && strQust.Length == 0) ? "?" : "&");
-                strQust.Append(WebUtility.UrlEncode(pair.Key));
-                strQust.Append("=");
-                strQust.Append(WebUtility.UrlEncode(pair.Value));
+                queryBuilder.Append((!referenceFromUrl && queryBuilder.Length == 0) ? "?" : "&");
+                queryBuilder.Append(WebUtility.UrlEncode(pair.Key));
+                queryBuilder.Append("=");
+                queryBuilder.Append(WebUtility.UrlEncode(pair.Value));
             }
 
-            return strQust.ToString();
+            return queryBuilder.ToString();
         }
     }
 

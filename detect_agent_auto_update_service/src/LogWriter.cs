@@ -61,18 +61,18 @@ namespace detect_agent_auto_update_service
                 if (!this._isReady)
                     return;
                 DateTime dateTime = DateTime.Now;
-                string path1 = Path.Combine(this._rootPath, dateTime.ToString("yyyy_MM_dd"));
+                string dateDir = Path.Combine(this._rootPath, dateTime.ToString("yyyy_MM_dd"));
                 // Only the day of month is compared. Writes at 23:59 on the 5th and 00:01 on the
                 // 6th differ in Day, so the new folder is checked once per change.
                 if (dateTime.Day != this._lastCreateFileDay)
                 {
-                    if (!Directory.Exists(path1))
+                    if (!Directory.Exists(dateDir))
                     {
-                        Directory.CreateDirectory(path1);
+                        Directory.CreateDirectory(dateDir);
                     }
                     this._lastCreateFileDay = dateTime.Day;
                 }
-                string path = Path.Combine(path1, this.LogFileName);
+                string path = Path.Combine(dateDir, this.LogFileName);
                 // Append creates the file if it is missing. The file is opened and closed for each
                 // message, so no handle stays open between writes.
                 using (FileStream fileStream = new FileStream(path, FileMode.Append, FileAccess.Write))
