@@ -54,10 +54,9 @@ namespace detect_agent_auto_update_service
                     return null;
                 }
 
-                string strroRet = result.Data.ToString();
-                LogWriter.Instance.Debug($"{strroRet}");
-                var versionItm = JsonConvert.DeserializeObject<VersionInfo>(strroRet);
-                return versionItm;
+                string responseJson = result.Data.ToString();
+                LogWriter.Instance.Debug(responseJson);
+                return JsonConvert.DeserializeObject<VersionInfo>(responseJson);
             }
             catch (Exception ex)
             {
@@ -70,7 +69,7 @@ namespace detect_agent_auto_update_service
         {
             try
             {
-                string currentVersion = _UDPPipe.sendToService($"{NamedPipeMessageID.GET_CURRENT_VERSION}");
+                string currentVersion = _UDPPipe.sendToService(NamedPipeMessageID.GET_CURRENT_VERSION);
                 LogWriter.Instance.Debug($"GetCurrentVersion: {currentVersion}");
                 return currentVersion;
             }

@@ -120,7 +120,7 @@ namespace detect_agent_auto_update_service
             {
                 return defaultValue;
             }
-            return line.TrimStart().Substring($"{key}".Length).Trim();
+            return line.TrimStart().Substring(key.Length).Trim();
         }
 
         static bool ParseLineBoolean(string line, string key, bool defaultValue = false)
@@ -129,7 +129,7 @@ namespace detect_agent_auto_update_service
             {
                 return defaultValue;
             }
-            return line.TrimStart().Substring($"{key}".Length).Trim().ToLower() == "true";
+            return line.TrimStart().Substring(key.Length).Trim().ToLower() == "true";
         }
 
         static LOG_TYPE_ENUM ParseLineEnum(string line, string key, LOG_TYPE_ENUM defaultValue = LOG_TYPE_ENUM.DEBUG)
@@ -138,7 +138,7 @@ namespace detect_agent_auto_update_service
             {
                 return defaultValue;
             }
-            string strValue = line.TrimStart().Substring($"{key}".Length).Trim().ToUpper();
+            string strValue = line.TrimStart().Substring(key.Length).Trim().ToUpper();
 
             foreach (var value in (LOG_TYPE_ENUM[])Enum.GetValues(typeof(LOG_TYPE_ENUM)))
             {

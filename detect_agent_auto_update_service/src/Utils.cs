@@ -104,7 +104,7 @@ namespace detect_agent_auto_update_service
                     // folder.
                     Directory.Delete(path);
                 }
-                catch (Exception me) { }
+                catch (Exception) { }
             }
         }
     }
