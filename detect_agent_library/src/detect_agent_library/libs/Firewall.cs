@@ -33,10 +33,9 @@ namespace detect_agent_library.libs {
             process1.Start();
             // Reading the output to the end before WaitForExit keeps a full pipe from stalling
             // netsh.
-            string result = process1.StandardOutput.ReadToEnd();
+            process1.StandardOutput.ReadToEnd();
             process1.WaitForExit();
             process1.Close();
-            string[] lines = result.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         public void BlockIP(List<string> ips) {
@@ -65,10 +64,9 @@ namespace detect_agent_library.libs {
             startInfo1.Arguments = command;
             process1.StartInfo = startInfo1;
             process1.Start();
-            string result = process1.StandardOutput.ReadToEnd();
+            process1.StandardOutput.ReadToEnd();
             process1.WaitForExit();
             process1.Close();
-            string[] lines = result.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         public void deleteBlockIPall() {
@@ -85,10 +83,9 @@ namespace detect_agent_library.libs {
             startInfo1.Arguments = command;
             process1.StartInfo = startInfo1;
             process1.Start();
-            string result = process1.StandardOutput.ReadToEnd();
+            process1.StandardOutput.ReadToEnd();
             process1.WaitForExit();
             process1.Close();
-            string[] lines = result.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         public void BlockIPall(List<string> ips) {
@@ -114,10 +111,9 @@ namespace detect_agent_library.libs {
             startInfo1.Arguments = command;
             process1.StartInfo = startInfo1;
             process1.Start();
-            string result = process1.StandardOutput.ReadToEnd();
+            process1.StandardOutput.ReadToEnd();
             process1.WaitForExit();
             process1.Close();
-            string[] lines = result.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
         }
     }
 }
