@@ -23,14 +23,14 @@ namespace detect_agent_library.libs {
                     value = line.Trim();
                 }
 
-                var parts2 = value.Split(
+                var parts = value.Split(
                    new[] { '=', '\x01' });
 
                 // Lines that don't split into exactly two parts, such as blanks or values holding
                 // '=', are skipped.
-                if (parts2.Length == 2) {
-                    Environment.SetEnvironmentVariable(parts2[0], parts2[1]);
-                    detect_agent_service.libs.log.WriteToFileLog("SetEnvironmen: " + parts2[0]);
+                if (parts.Length == 2) {
+                    Environment.SetEnvironmentVariable(parts[0], parts[1]);
+                    detect_agent_service.libs.log.WriteToFileLog("SetEnvironmen: " + parts[0]);
                 }
             }
         }

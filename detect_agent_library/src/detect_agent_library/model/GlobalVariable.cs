@@ -11,7 +11,7 @@ namespace detect_agent_library.model {
         public static string ToIpString(this uint value) {
             // The mask starts on the top octet and moves down 8 bits per pass, so 0xC0A80001 gives
             // 192.168.0.1.
-            uint bitmask = 0xFF0000_00;
+            uint bitmask = 0xFF000000;
             string[] parts = new string[4];
             for (int i = 0; i < 4; i++) {
                 uint temp = (value & bitmask) >> ((3 - i) * 8);
