@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the update server that 001's AutoUpdate asks at CHECK_UPDATE_URL
+"""Stand-in for the update server that the auto-update service's AutoUpdate asks at CHECK_UPDATE_URL
 (https://updates.agent-vendor.example:19178/api/app/check-update); it is not the vendor's server.
 
 usage: python3 stubs/update_server.py RELEASES_DIR     (as root)
